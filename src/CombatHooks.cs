@@ -707,7 +707,7 @@ namespace VikingEyes
                     return;
                 answeredHit = hit;
                 answeredDetail = BlockedHitDetail;
-                FeelBus.Raise(blockPerfect ? FeelEventType.DeflectedBlock : FeelEventType.Blocked,
+                FeelBus.Raise(blockPerfect ? FeelEventType.Parried : FeelEventType.Blocked,
                     absorbed / maxHp, hit.m_dir, blockPerfect ? "parry" : "blocked");
             }
             catch (Exception e)

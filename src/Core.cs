@@ -37,22 +37,10 @@ namespace VikingEyes
         Earth, Wood, Stone, Ore, Metal, Flesh
     }
 
-    /// <summary>How an attack kicks the view.</summary>
-    internal enum KickStyle
-    {
-        None, Swing, Thrust, Ranged
-    }
-
     /// <summary>Body postures.</summary>
     internal enum Posture
     {
         Standing, Crouching, Swimming, Attached, Bed, Dodging, Climbing
-    }
-
-    /// <summary>How a release moves the view.</summary>
-    internal enum ReleaseStyle
-    {
-        Recoil, Pull
     }
 
     /// <summary>One footstep.</summary>

@@ -701,7 +701,7 @@ namespace VikingEyes
 
         /// <summary>Bind an entry in the shared file, with the same ordering and preset tracking.</summary>
         internal static ConfigEntry<T> BindEntry<T>(string section, string key, T value, string description,
-            AcceptableValueBase range, bool tunable) => B(section, key, value, description, range, tunable);
+            AcceptableValueBase range = null, bool tunable = false) => B(section, key, value, description, range, tunable);
 
         /// <summary>
         /// Lets other config classes upgrade old defaults without switching the preset to Custom.

@@ -49,7 +49,7 @@ namespace VikingEyes
         }
 
         internal static bool TryPatch(Harmony harmony, string feature, System.Reflection.MethodBase target,
-            HarmonyMethod prefix, HarmonyMethod postfix, HarmonyMethod finalizer = null)
+            HarmonyMethod prefix, HarmonyMethod postfix = null, HarmonyMethod finalizer = null, HarmonyMethod transpiler = null)
         {
             // A hook that is absent in this game build turns off only its own feature, and Summary
             // reports it.
@@ -64,7 +64,7 @@ namespace VikingEyes
             {
                 // Any patch failure is caught here so one broken hook never stops the rest from
                 // installing.
-                harmony.Patch(target, prefix, postfix, null, finalizer, null);
+                harmony.Patch(target, prefix, postfix, transpiler, finalizer, null);
                 Installed.Add(feature);
                 return true;
             }
