@@ -10,7 +10,7 @@ using Xunit;
 
 public class LoadTests : GameTest
 {
-    private static string RunExample(string config, string script)
+    internal static string RunExample(string config, string script)
     {
         string scriptPath = Path.Combine(Path.GetDirectoryName(config), "script.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(scriptPath));
