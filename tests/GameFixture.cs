@@ -50,6 +50,27 @@ public abstract class GameTest
         return output;
     }
 
+    /// <summary>The feel events raised while the lines run.</summary>
+    protected static System.Collections.Generic.List<FeelEvent> Events(params string[] lines)
+    {
+        var events = new System.Collections.Generic.List<FeelEvent>();
+        Action<FeelEvent> add = events.Add;
+        FeelBus.Raised += add;
+        try { Run(lines); }
+        finally { FeelBus.Raised -= add; }
+        return events;
+    }
+
+    internal static FeelLayer Layer(string name) => Rig.Stack.Layers.Find(l => l.Name == name);
+
+    /// <summary>The largest size a layer's output reaches over some frames.</summary>
+    internal static float Peak(string layer, int frames, Func<FeelLayer, float> measure)
+    {
+        float peak = 0f;
+        for (int i = 0; i < frames; i++) { Host.Frames(1); peak = Math.Max(peak, measure(Layer(layer))); }
+        return peak;
+    }
+
     /// <summary>Sets a setting for the length of a test and puts it back after.</summary>
     protected static IDisposable Setting(string path, string value)
     {
