@@ -21,7 +21,7 @@ namespace VikingEyes
             // Last priority plus the after entry keep this postfix behind the movement mod's
             // edits, so the rig sees the final vanilla camera.
             rigPostfix.priority = Priority.Last;
-            rigPostfix.after = new[] { "com.exampleauthor.survivalmovementexertion" };
+            rigPostfix.after = new[] { Compat.RealisticRunningGuid };
 
             TryPatch(harmony, "camera",
                 AccessTools.Method(typeof(GameCamera), "LateUpdate"),
