@@ -157,25 +157,23 @@ public static class Host
         return result == null ? "" : Print(a[1] + " = " + Convert.ToString(result, Inv) + "\n");
     }
 
-    private static string V(Vector3 v) => v.ToString();
-
     public static string Show()
     {
         var text = new StringBuilder();
         GameCamera gameCamera = GameCamera.instance;
         Camera camera = gameCamera.GetComponent<Camera>();
         CameraRig rig = CameraRig.Instance;
-        text.Append("camera ").Append(V(gameCamera.transform.position)).Append(" rot ").Append(V(gameCamera.transform.eulerAngles))
+        text.Append("camera ").Append(gameCamera.transform.position).Append(" rot ").Append(gameCamera.transform.eulerAngles)
             .Append(" fov ").Append(camera.fieldOfView.ToString("0.0", Inv)).Append(" near ").Append(camera.nearClipPlane.ToString("0.000", Inv))
             .Append(" distance ").Append(gameCamera.Distance.ToString("0.00", Inv)).Append('\n');
         if (rig != null)
         {
             text.Append("view ").Append(rig.FirstPersonWanted ? "first" : "third").Append(" weight ").Append(rig.FirstPersonWeight.ToString("0.00", Inv))
                 .Append(" context ").Append(rig.ContextName).Append(rig.ForcedReason != null ? " (" + rig.ForcedReason + ")" : "")
-                .Append(" eye ").Append(V(rig.EyeAnchorWorld)).Append(" focus ").Append(rig.FocusDistance.ToString("0.00", Inv))
+                .Append(" eye ").Append(rig.EyeAnchorWorld).Append(" focus ").Append(rig.FocusDistance.ToString("0.00", Inv))
                 .Append(" collision ").Append(rig.CollisionPull.ToString("0.000", Inv)).Append('\n');
             foreach (FeelLayer layer in rig.Stack.Layers)
-                text.Append("layer ").Append(layer.Name).Append(" pos ").Append((layer.Position * 100f).ToString()).Append(" cm rot ").Append(V(layer.Rotation)).Append('\n');
+                text.Append("layer ").Append(layer.Name).Append(" pos ").Append((layer.Position * 100f).ToString()).Append(" cm rot ").Append(layer.Rotation).Append('\n');
         }
         text.Append("events");
         foreach (FeelEvent e in Events) text.Append(' ').Append(e.Type).Append('(').Append(e.Magnitude.ToString("0.00", Inv)).Append(e.Detail != null ? " " + e.Detail : "").Append(')');
@@ -183,8 +181,8 @@ public static class Host
         text.Append("\ndrew");
         foreach (Renderer r in camera.Drawn.Where(r => r.transform.IsChildOf(Player.transform))) text.Append(' ').Append(r.name);
         var vis = Player.GetComponent<VisEquipment>();
-        text.Append("\nheld right ").Append(vis.RightItemInstance != null ? V(vis.RightItemInstance.transform.localScale) : "-")
-            .Append(" left ").Append(vis.LeftItemInstance != null ? V(vis.LeftItemInstance.transform.localScale) : "-").Append('\n');
+        text.Append("\nheld right ").Append(vis.RightItemInstance != null ? vis.RightItemInstance.transform.localScale.ToString() : "-")
+            .Append(" left ").Append(vis.LeftItemInstance != null ? vis.LeftItemInstance.transform.localScale.ToString() : "-").Append('\n');
         foreach (string label in GUI.Labels) text.Append("overlay ").Append(label.Replace("\n", "\noverlay ")).Append('\n');
         return text.ToString();
     }

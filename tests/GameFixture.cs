@@ -40,7 +40,6 @@ public abstract class GameTest
         Run("target clear", "equip none");
         Host.Frames(60);
         if (!Rig.FirstPersonWanted) { Run("key H"); Host.Frames(90); }
-        Host.Show();
     }
 
     protected static string Run(params string[] lines)

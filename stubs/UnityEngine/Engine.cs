@@ -129,7 +129,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] materials = new Material[0];
-        private MaterialPropertyBlock block;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
@@ -145,7 +144,7 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = value ?? new Material[0]; }
         public void GetSharedMaterials(List<Material> into) { into.Clear(); into.AddRange(materials); }
         public void GetPropertyBlock(MaterialPropertyBlock into) { }
-        public void SetPropertyBlock(MaterialPropertyBlock from) => block = from;
+        public void SetPropertyBlock(MaterialPropertyBlock from) { }
 
         protected virtual Bounds LocalBounds
         {
