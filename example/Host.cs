@@ -62,6 +62,7 @@ public static class Host
                 break;
             case "water": Game.m_waterLevel = a[1] == "off" ? (float?)null : F(a[1]); break;
             case "wall": Wall(F(a[1])); break;
+            case "effect": Effect(F(a[1])); break;
             case "step":
                 string foot = a[1] == "left" ? "LeftFoot" : a[1] == "right" ? "RightFoot" : a[1];
                 Player.GetComponent<FootStep>().OnFoot(Player.GetComponentsInChildren<Transform>().First(t => t.name == foot));
@@ -122,6 +123,17 @@ public static class Host
         Targets.Add(wall);
     }
 
+    // An effect the way the game parents its own: a renderer under the player's root, in front of the eyes.
+    private static void Effect(float distance)
+    {
+        var effect = new GameObject("effect");
+        effect.transform.SetParent(Player.transform, false);
+        effect.transform.position = Player.m_eye.position + Player.m_eye.forward * distance;
+        effect.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one * 0.1f) };
+        effect.AddComponent<MeshRenderer>();
+        Targets.Add(effect);
+    }
+
     // hit DAMAGE [type T] [from X Z] [fire F] [poison P] [spirit S] [ranged] [noattacker]
     private static void Hit(string[] a)
     {
@@ -153,7 +165,7 @@ public static class Host
             s.Contains(',') ? (object)new Vector3(F(s.Split(',')[0]), F(s.Split(',')[1]), F(s.Split(',')[2]))
             : float.TryParse(s, NumberStyles.Float, Inv, out float f) ? f : (object)s).ToArray();
         MemberInfo member = typeof(VikingEyesApi).GetMember(a[1]).First(m => !(m is MethodInfo mi) || mi.GetParameters().Length == args.Length);
-        object result = member is PropertyInfo p ? p.GetValue(null) : ((MethodInfo)member).Invoke(null, args);
+        object result = member is PropertyInfo p ? p.GetValue(null) : member is FieldInfo f ? f.GetValue(null) : ((MethodInfo)member).Invoke(null, args);
         return result == null ? "" : Print(a[1] + " = " + Convert.ToString(result, Inv) + "\n");
     }
 
@@ -179,10 +191,18 @@ public static class Host
         foreach (FeelEvent e in Events) text.Append(' ').Append(e.Type).Append('(').Append(e.Magnitude.ToString("0.00", Inv)).Append(e.Detail != null ? " " + e.Detail : "").Append(')');
         Events.Clear();
         text.Append("\ndrew");
-        foreach (Renderer r in camera.Drawn.Where(r => r.transform.IsChildOf(Player.transform))) text.Append(' ').Append(r.name);
+        foreach (Renderer r in camera.Drawn.Where(r => r.transform.IsChildOf(Player.transform) || r.name.StartsWith("VikingEyes_", StringComparison.Ordinal)))
+            text.Append(' ').Append(r.name);
         var vis = Player.GetComponent<VisEquipment>();
         text.Append("\nheld right ").Append(vis.RightItemInstance != null ? vis.RightItemInstance.transform.localScale.ToString() : "-")
             .Append(" left ").Append(vis.LeftItemInstance != null ? vis.LeftItemInstance.transform.localScale.ToString() : "-").Append('\n');
+        List<string> numbers = DamageText.instance.m_texts;
+        if (numbers.Count > 0) text.Append("numbers ").Append(string.Join(", ", numbers)).Append('\n');
+        numbers.Clear();
+        List<ClutterSystem.Clutter> grass = ClutterSystem.instance.m_clutter;
+        if (grass.Count > 0)
+            text.Append("grass ").Append(string.Join(", ", grass.Select(c => c.m_name + " " + c.m_scaleMin.ToString("0.00", Inv) + ".." + c.m_scaleMax.ToString("0.00", Inv)))).Append('\n');
+        if (Player.m_lastAttack != null && Player.m_lastAttack.m_lastAimDir != Vector3.zero) text.Append("aim ").Append(Player.m_lastAttack.m_lastAimDir).Append('\n');
         foreach (string label in GUI.Labels) text.Append("overlay ").Append(label.Replace("\n", "\noverlay ")).Append('\n');
         return text.ToString();
     }

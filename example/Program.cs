@@ -14,11 +14,7 @@ public static class Program
         }
         IEnumerable<string> lines = script != null ? File.ReadAllLines(script) : ReadInput();
         Host.Start(config);
-        foreach (string line in lines)
-        {
-            if (line.Trim() == "quit") break;
-            Host.Exec(line);
-        }
+        foreach (string line in lines) Host.Exec(line);
         Host.Exec("quit");
         return 0;
     }

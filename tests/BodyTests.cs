@@ -99,16 +99,11 @@ public class BodyTests : GameTest
     [Fact]
     public void OwnEffectsNearTheEyesAndOwnDamageNumbersHide()
     {
-        var fx = new GameObject("fx");
-        fx.transform.SetParent(Player.transform, false);
-        fx.transform.localPosition = new Vector3(0f, 1.75f, 0.3f);
-        fx.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one * 0.1f) };
-        fx.AddComponent<MeshRenderer>();
-        Run("frames 40");
-        Assert.DoesNotContain("fx", Drew(Main));
-        Assert.Contains("fx", Drew(GameCamera.instance.m_skyCamera));
-        Assert.False(fx.GetComponent<MeshRenderer>().forceRenderingOff);
-        UnityEngine.Object.Destroy(fx);
+        Run("effect 0.3", "effect 3", "frames 40");
+        Assert.Equal(new[] { "effect" }, Drew(Main).Where(n => n == "effect"));
+        Assert.Equal(new[] { "effect", "effect" }, Drew(GameCamera.instance.m_skyCamera).Where(n => n == "effect"));
+        Assert.DoesNotContain(Player.GetComponentsInChildren<MeshRenderer>(), r => r.forceRenderingOff);
+        Run("target clear");
 
         List<string> texts = DamageText.instance.m_texts;
         texts.Clear();
