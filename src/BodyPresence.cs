@@ -93,7 +93,7 @@ namespace VikingEyes
         {
             this.UnhookCamera();
             this.RestoreBones();
-            this.DestroyCopies();
+            this.Unbind();
             // The camera hooks are removed first so no render callback reaches this object while
             // it is being torn down.
             SelfEffects.Uninstall();

@@ -1,4 +1,5 @@
-// J1: the plug-in loads through the loader, binds its settings, installs every hook and leaves none on quit.
+// J1: the plug-in loads through the loader, binds its settings, installs every hook, and on quit leaves
+// none and puts back the held items, its own objects and the grass.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -27,7 +28,7 @@ public class LoadTests : GameTest
     public void LoadsWithEveryHookReadsSavedValuesAndUnpatchesOnQuit()
     {
         string config = Path.Combine(Path.GetTempPath(), "ve-load-" + Guid.NewGuid().ToString("N"), "config");
-        string first = RunExample(config, "frames 60\nshow\nquit\n");
+        string first = RunExample(config, "set 9 - Debug|EyeMarker = true\nequip sword\nequip shield\nframes 60\nshow\nquit\nframes 2\nshow\n");
         string[] features = { "camera", "equipment", "keep-visible", "face-view", "own-damage-numbers", "landing", "footsteps",
             "step-material", "jump-intent", "jump", "attack-windup", "bow-aim", "swing-release", "hit-confirm", "block",
             "hit-taken", "hit-taken-elemental", "stagger", "dodge", "hit-flesh", "hit-building" };
@@ -35,7 +36,12 @@ public class LoadTests : GameTest
         Assert.All(features, f => Assert.Contains(f, loaded));
         Assert.DoesNotContain("(off:", loaded);
         Assert.Contains("fov 72.0", first);
+        Assert.Contains("VikingEyes_EyeAnchor", first);
         Assert.Contains("quit: patches left 0", first);
+        string after = first.Substring(first.IndexOf("quit: patches left 0\n", StringComparison.Ordinal));
+        Assert.Contains("held right (1.00, 1.00, 1.00) left (1.00, 1.00, 1.00)", after);
+        Assert.Contains("grass grass 0.80..1.40, heath grass 1.00..1.50", after);
+        Assert.DoesNotContain("VikingEyes_", after);
 
         string file = Path.Combine(config, Plugin.Guid + ".cfg");
         string text = File.ReadAllText(file);

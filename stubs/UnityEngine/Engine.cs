@@ -66,8 +66,13 @@ namespace UnityEngine
             }
             GUI.Labels.Clear();
             Broadcast("OnGUI");
-            foreach (Object obj in DestroyQueue.ToArray()) obj.DestroyNow();
-            DestroyQueue.Clear();
+            // A destroy asked for while the pass runs (from an OnDestroy) happens in the same pass.
+            while (DestroyQueue.Count > 0)
+            {
+                Object[] batch = DestroyQueue.ToArray();
+                DestroyQueue.Clear();
+                foreach (Object obj in batch) obj.DestroyNow();
+            }
             Input.EndFrame();
         }
     }
