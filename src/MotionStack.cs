@@ -126,7 +126,7 @@ namespace VikingEyes
                 Text.Append(" | ").Append((Section)i)
                     .Append(' ').Append((Ticks[i] * MsPerTick / Mathf.Max(1, frames)).ToString("0.000"))
                     .Append(" max ").Append((MaxTicks[i] * MsPerTick).ToString("0.00"))
-                    .Append(" x").Append((Calls[i] / Mathf.Max(1, frames)).ToString());
+                    .Append(" x").Append(((float)Calls[i] / Mathf.Max(1, frames)).ToString("0.##"));
             }
             Plugin.Log.LogInfo(Text.ToString());
             Reset(now);

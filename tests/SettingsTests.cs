@@ -134,6 +134,7 @@ public class SettingsTests : GameTest
             string log = Captured("frames 2", "gait walk", "step left", "frames 330");
             Assert.Contains("[perf] fps 60", log);
             Assert.Contains(" | Rig ", log);
+            Assert.Matches(@"\| Fixed \S+ max \S+ x0\.8", log);
             Assert.Contains("[feel] FootPlanted -1.00 walk grass", log);
             Assert.Contains("[layers] 5 s peaks: Footsteps ", log);
             Assert.Contains("gaze correction", log);
