@@ -45,7 +45,7 @@ namespace VikingEyes
             if (step.Motion == FootStep.MotionType.Swimstroke)
             {
                 // Negative config values are treated as zero so a stroke can never push the view
-                // upward.
+                // downward.
                 stroke.Kick(Mathf.Max(0f, VeConfig.SwimStrokeBob.Value)
                     * ImpulseLayer.PeakToVelocity(StrokeHz, StrokeDamping));
                 return;
