@@ -209,9 +209,8 @@ namespace VikingEyes
         // A blocked hit pushes the view by an amount scaled with the share, within bounds; a guard break staggers instead.
         private void OnBlocked(FeelEvent feelEvent)
         {
-            // The detail strings must match the ones the emitting hook sets exactly; any other
-            // text is treated as an ordinary block.
-            if (feelEvent.Detail == "guard break")
+            // Any detail other than the hook's guard break is treated as an ordinary block.
+            if (feelEvent.Detail == CombatHooks.GuardBreakDetail)
             {
                 Lurch(feelEvent.Direction, CombatConfig.GuardBreakLurch.Value);
                 return;
@@ -244,7 +243,7 @@ namespace VikingEyes
             string reason = feelEvent.Detail;
             // These cases are already handled by the Blocked event, so reacting here as well would
             // push the view twice.
-            if (reason == "blocked hit" || reason == "guard broken hit")
+            if (reason == CombatHooks.BlockedHitDetail || reason == CombatHooks.GuardBrokenHitDetail)
             {
                 return;
             }

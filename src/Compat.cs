@@ -163,7 +163,7 @@ namespace VikingEyes
                 string name = pair.Value != null && pair.Value.Metadata != null ? pair.Value.Metadata.Name ?? "" : "";
                 // This add-on's own entry would match the first-person name checks, so it is
                 // skipped by GUID.
-                if (guid == "bradatro.valheim.vikingeyes")
+                if (guid == Plugin.Guid)
                 {
                     continue;
                 }
@@ -192,7 +192,7 @@ namespace VikingEyes
                 foreach (string owner in info.Owners) { others.Add(owner); }
             }
             // This add-on and Realistic Running are expected patch owners and are not reported.
-            others.Remove("bradatro.valheim.vikingeyes");
+            others.Remove(Plugin.Guid);
             others.Remove(RealisticRunningGuid);
             if (others.Count > 0)
             {

@@ -13,7 +13,7 @@ namespace VikingEyes
         /// At most twelve recent events are shown per frame, reusing this array to avoid
         /// allocation.
         /// </summary>
-        private readonly FeelEvent[] events = new FeelEvent[12];
+        private readonly FeelEvent[] events = new FeelEvent[FeelBus.HistorySize];
         private GUIStyle style;
         private Rect area = new Rect(12f, 120f, 520f, 900f);
 
@@ -32,7 +32,7 @@ namespace VikingEyes
             // Invariant culture keeps a decimal point on every locale.
             CultureInfo ci = CultureInfo.InvariantCulture;
 
-            text.Append("<b>Viking Eyes ").Append("0.3.1").Append("</b>  preset ")
+            text.Append("<b>Viking Eyes ").Append(Plugin.Version).Append("</b>  preset ")
                 .Append(VeConfig.Preset.Value).Append("  master ")
                 .Append(VeConfig.MasterIntensity.Value.ToString("0.00", ci)).Append('\n');
 

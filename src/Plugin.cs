@@ -9,8 +9,8 @@ namespace VikingEyes
 {
     [BepInPlugin(Guid, Name, Version)]
     [BepInProcess("valheim.exe")]
-    [BepInDependency("com.jalneto.survivalmovementexertion", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInIncompatibility("com.jalneto.survivalview")]
+    [BepInDependency(Compat.RealisticRunningGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInIncompatibility(Compat.SurvivalViewGuid)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "bradatro.valheim.vikingeyes";

@@ -888,8 +888,8 @@ namespace VikingEyes
 
             Vector3 hinge = Vector3.Cross(upperSpan, lowerSpan);
             // The hinge is trusted only when the elbow bends enough. The threshold is the squared
-            // cross-product length at a bend sine of 0.02.
-            if (hinge.sqrMagnitude > 0.0004f * upperLength * upperLength * lowerLength * lowerLength)
+            // cross-product length at a bend sine of HingeMinSine.
+            if (hinge.sqrMagnitude > HingeMinSine * HingeMinSine * upperLength * upperLength * lowerLength * lowerLength)
             {
                 hinge.Normalize();
                 // The hinge is stored in upper-arm space, so a nearly straight arm in a later
