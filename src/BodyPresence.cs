@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace VikingEyes
 {
-    // Owns toggling the body. Player.Update calls BeforeRig/AfterRig; the camera
+    // Owns toggling the body. The GameCamera.LateUpdate postfix calls BeforeRig/AfterRig; the camera
     // callbacks hide the original head pieces just around the main camera's render,
     // while head-less skinned copies of the body meshes stay visible.
     internal sealed class BodyPresence
@@ -943,7 +943,7 @@ namespace VikingEyes
         // a tighter radius from the near clip while a shield is placed.
         private void UpdateNearCulling(CameraRig rig, Player player, bool active)
         {
-            float clip = Mathf.Clamp(VeConfig.NearCullRadius.Value, 0.05f, 0.5f);
+            float cullRadius = Mathf.Clamp(VeConfig.NearCullRadius.Value, 0.05f, 0.5f);
             Vector3 point = rig.CameraWorldPosition;
             bool dodge = player.InDodge();
             bool transition = false;
@@ -961,8 +961,8 @@ namespace VikingEyes
                     {
                         Vector3 start = segment.Start.position;
                         Vector3 end = segment.End != null ? segment.End.position :
-                            start + (start - Parent(segment.Start)).normalized * segment.Extend;
-                        collapse = DistanceToSegment(point, start, end) < clip;
+                            start + (start - ParentPosition(segment.Start)).normalized * segment.Extend;
+                        collapse = DistanceToSegment(point, start, end) < cullRadius;
                     }
                 }
                 if (collapse != segment.Collapsed)
@@ -1035,10 +1035,10 @@ namespace VikingEyes
             {
                 return;
             }
-            float handRadiusSqr = clip * clip;
+            float handRadiusSqr = cullRadius * cullRadius;
             // Shield radius is never larger than the normal radius and sits just past the near
             // clip plane, so a placed shield stays visible until it would actually be clipped.
-            float shieldRadius = Mathf.Min(clip, rig.LastNearClip + ShieldNearMargin);
+            float shieldRadius = Mathf.Min(cullRadius, rig.LastNearClip + ShieldNearMargin);
             float shieldRadiusSqr = shieldRadius * shieldRadius;
             bool shieldPlaced = this.hold.ShieldPlaced;
             for (int i = 0; i < this.handItems.Count; i++)
@@ -1100,7 +1100,7 @@ namespace VikingEyes
         /// With no parent the segment direction is taken as straight up from a point 0.1 below the
         /// bone, so a parentless hand still extends upward by Extend.
         /// </summary>
-        private static Vector3 Parent(Transform bone)
+        private static Vector3 ParentPosition(Transform bone)
         {
             if (bone.parent == null)
             {

@@ -399,23 +399,23 @@ namespace VikingEyes
             float firstFov = Mathf.Clamp(VeConfig.FieldOfView.Value, 60f, 80f);
             // With a running mod present, the upstream widening above the first-person FOV is carried
             // over, scaled.
-            float release = firstFov;
+            float wantedFov = firstFov;
             if (Compat.RealisticRunningPresent)
             {
-                release = firstFov + Mathf.Max(0f, UpstreamFov - firstFov)
+                wantedFov = firstFov + Mathf.Max(0f, UpstreamFov - firstFov)
                           * Mathf.Max(0f, VeConfig.FirstPersonFovSwingScale.Value);
             }
             // Shared FOV offsets and the pulse are added, each bounded; the result never drops below
             // the first-person FOV.
-            float even = Mathf.Max(0f, VeConfig.FovPulseLimit.Value);
-            float shared = Mathf.Clamp(VikingEyesApi.TotalFovOffset(), -30f, even + 30f);
-            float kick = Mathf.Clamp(fovPulse.Value, -even, even);
+            float pulseLimit = Mathf.Max(0f, VeConfig.FovPulseLimit.Value);
+            float shared = Mathf.Clamp(VikingEyesApi.TotalFovOffset(), -30f, pulseLimit + 30f);
+            float kick = Mathf.Clamp(fovPulse.Value, -pulseLimit, pulseLimit);
             // Example: first FOV 70, shared offset -10 and no pulse gives 60, which is raised back
             // to 70.
-            release = Mathf.Max(firstFov, release + shared + kick);
+            wantedFov = Mathf.Max(firstFov, wantedFov + shared + kick);
             // The FOV is blended from the upstream value by the glide weight, so it only reaches
             // the first-person value once the glide is complete.
-            float targetFov = Mathf.Lerp(UpstreamFov, release, w);
+            float targetFov = Mathf.Lerp(UpstreamFov, wantedFov, w);
             camera.fieldOfView = targetFov;
             // Keep the sky camera's FOV in step.
             if (gameCamera.m_skyCamera != null) gameCamera.m_skyCamera.fieldOfView = targetFov;
@@ -652,7 +652,7 @@ namespace VikingEyes
             float yaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             // Posture is tracked relative to the feet, in the frame of the look yaw.
             Quaternion yawOnly = Quaternion.Euler(0f, yaw, 0f);
-            Quaternion bodyYawOnly = Quaternion.Inverse(yawOnly);
+            Quaternion inverseYaw = Quaternion.Inverse(yawOnly);
             LastPitch = pitch;
 
             // The clock the head detail and the motion stack run on; see ConsumeTimeEffects.
@@ -669,12 +669,12 @@ namespace VikingEyes
             // Body-about-root, in world axes.
             Quaternion bodyRotation = bodyYaw * bodyLocal * Quaternion.Inverse(bodyYaw);
             float carry = Mathf.Clamp(VeConfig.BodyTiltCarry.Value, 0f, 1f);
-            float tau = Mathf.Clamp(VeConfig.BodyTiltFollowHz.Value, 0f, 30f);
+            float followHz = Mathf.Clamp(VeConfig.BodyTiltFollowHz.Value, 0f, 30f);
             // Before the anchor is initialised, or with a follow rate of 0, the smoothed tilt
             // snaps to the current value.
-            bodyTiltSmoothed = !anchorInitialised || tau <= 0f
+            bodyTiltSmoothed = !anchorInitialised || followHz <= 0f
                 ? bodyLocal
-                : Quaternion.Slerp(bodyTiltSmoothed, bodyLocal, 1f - Mathf.Exp(-TwoPi * tau * dt));
+                : Quaternion.Slerp(bodyTiltSmoothed, bodyLocal, 1f - Mathf.Exp(-TwoPi * followHz * dt));
             Quaternion bodyTilt = Quaternion.Slerp(Quaternion.identity,
                 bodyYaw * bodyTiltSmoothed * Quaternion.Inverse(bodyYaw), carry);
 
@@ -692,23 +692,23 @@ namespace VikingEyes
             AnimatedEyeWorld = head.position
                 + Quaternion.Slerp(Quaternion.identity, bodyRotation, share) * offsetWorld;
             Vector3 feet = root.position;
-            Vector3 centredEye = bodyYawOnly * (anatomicalEyeWorld - feet);
+            Vector3 centredEye = inverseYaw * (anatomicalEyeWorld - feet);
 
             BodyTiltDegrees = Quaternion.Angle(Quaternion.identity, bodyRotation);
 
             // ---- posture, separated from motion ----
             UpdatePosture(player, dt);
             int postureSlot = (int)posture;
-            float postureHz = FollowsHeadClosely(posture) ? 0.2f : 1.2f;
+            float postureSeconds = FollowsHeadClosely(posture) ? 0.2f : 1.2f;
             // Samples are taken only after 0.35 s in a posture and never during an attack, so
             // transitions and swings do not enter the averages.
             bool sampleValid = postureTime > 0.35f && !player.InAttack();
             if (!postureMeasured[postureSlot] && sampleValid) { postureAverage[postureSlot] = centredEye; postureMeasured[postureSlot] = true; }
             else if (postureMeasured[postureSlot] && sampleValid)
             {
-                // An exponential average with time constant postureHz seconds. Close-following
+                // An exponential average with a time constant of postureSeconds. Close-following
                 // postures use 0.2 s and the rest 1.2 s.
-                float ka = 1f - Mathf.Exp(-dt / postureHz);
+                float ka = 1f - Mathf.Exp(-dt / postureSeconds);
                 postureAverage[postureSlot] = Vector3.Lerp(postureAverage[postureSlot], centredEye, ka);
             }
             Vector3 anchorTarget = PostureTarget(posture, centredEye);
@@ -764,13 +764,13 @@ namespace VikingEyes
             // ---- neck pivot below and behind the eyes ----
             float pivotDown = Mathf.Clamp(VeConfig.NeckPivotBelow.Value, 0f, 0.3f);
             float pivotBack = Mathf.Clamp(VeConfig.NeckPivotBehind.Value, 0f, 0.3f);
-            UnityEngine.Vector3 neckSide = new UnityEngine.Vector3(0f, pivotDown, pivotBack);
-            Vector3 pivotOffset = yawOnly * neckSide;
+            UnityEngine.Vector3 pivotToEye = new UnityEngine.Vector3(0f, pivotDown, pivotBack);
+            Vector3 pivotOffset = yawOnly * pivotToEye;
             Vector3 pivotWorld = stabilisedEyeWorld - pivotOffset;
             Vector3 pivotUprightWorld = uprightEyeWorld - pivotOffset;
             NeckPivotWorld = pivotWorld;
             // The view eye swings round the pivot with the look rotation.
-            Vector3 viewEyeWorld = pivotWorld + eye * neckSide;
+            Vector3 viewEyeWorld = pivotWorld + eye * pivotToEye;
             float liftFade = 1f - FeelMath.SmoothStep01(VeConfig.LiftFadeStartPitch.Value,
                                                          Mathf.Max(VeConfig.LiftFadeStartPitch.Value + 1f, VeConfig.LiftFadeEndPitch.Value), pitch);
             liftFadeSpring.Step(liftFade, 6f, 1f, dt);

@@ -791,7 +791,7 @@ namespace VikingEyes
             // The elemental values are taken and cleared on every local pass, even ones that
             // return early, so they never leak into the next hit.
             HitData withDurability = elementalHit;
-            float elementalShare = elementalDamage;
+            float elementalAmount = elementalDamage;
             elementalHit = null;
             elementalDamage = 0f;
             // Hits that raise no effects are passed over.
@@ -804,7 +804,7 @@ namespace VikingEyes
                 // elemental damage read at the durability hook, scaled by the
                 // local damage taken rate
                 if (ReferenceEquals(hit, withDurability))
-                    landed += elementalShare * Game.m_localDamgeTakenRate;
+                    landed += elementalAmount * Game.m_localDamgeTakenRate;
                 // Landed damage of 0.1 or less, or a hit that killed, raises nothing.
                 if (landed <= 0.1f || __instance.IsDead())
                     return;

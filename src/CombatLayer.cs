@@ -340,7 +340,7 @@ namespace VikingEyes
             // convert directions against it.
             lastLook = frame.LookRotation;
             lastYaw = frame.LookYaw;
-            float real = frame.Time;
+            float now = frame.Time;
 
             // The contact kick starts once the hit stop has ended.
             if (kickPending)
@@ -358,10 +358,10 @@ namespace VikingEyes
                     kickPosition.Kick(pendingPosition * deltaV);
                 }
             }
-            if (windupUntil >= 0f && real > windupUntil) ReleaseWindup();
+            if (windupUntil >= 0f && now > windupUntil) ReleaseWindup();
             if (tiltTarget != Vector3.zero)
             {
-                float dodgeAge = real - tiltStart;
+                float dodgeAge = now - tiltStart;
                 bool stillRolling = frame.Player != null && frame.Player.InDodge();
                 // The tilt holds for DodgeTiltHold (at least 0.1 s) and longer while the roll
                 // lasts, but never beyond 1.2 s. A negative age means the clock was reset, and it

@@ -43,14 +43,14 @@ namespace VikingEyes
             {
                 // Below -0.3 m/s the body counts as moving backwards, so the lean direction is
                 // flipped.
-                float appliedOverGround = forwardSpeed.Value >= -0.3f ? 1f : -1f;
-                float signedAcceleration = acceleration * appliedOverGround;
+                float travelSign = forwardSpeed.Value >= -0.3f ? 1f : -1f;
+                float signedAcceleration = acceleration * travelSign;
                 float start = signedAcceleration > 0f
                     ? signedAcceleration * VeConfig.LeanPerAcceleration.Value
                     : -signedAcceleration * VeConfig.StopNodPerDeceleration.Value;
                 // The start or stop term is always a non-negative magnitude capped at leanMax. Its
                 // sign comes only from the direction of travel.
-                targetPitch = appliedOverGround * Mathf.Clamp(start, 0f, leanMax);
+                targetPitch = travelSign * Mathf.Clamp(start, 0f, leanMax);
                 // Below 0.5 m/s the climb angle is not used.
                 if (groundSpeed > 0.5f)
                 {

@@ -23,14 +23,13 @@ namespace VikingEyes
             float waterLevel = swimming || weight.Value > 0.001f
                 ? Floating.GetLiquidLevel(frame.EyeBase, 1f, LiquidType.All)
                 : -10001f;
-            // Despite its name, this flag is true when swimming with the head at or above the
-            // diving depth.
-            bool diving = swimming && !MovementHooks.IsDiving(frame.Player, waterLevel);
+            // True when swimming with the head at or above the diving depth.
+            bool atSurface = swimming && !MovementHooks.IsDiving(frame.Player, waterLevel);
             // The weight eases the layer in and out instead of switching it abruptly.
-            weight.Step(diving ? 1f : 0f, 2f, 1f, frame.Dt);
+            weight.Step(atSurface ? 1f : 0f, 2f, 1f, frame.Dt);
 
             float proceduralWaveY = 0f;
-            if (diving || weight.Value > 0.001f)
+            if (atSurface || weight.Value > 0.001f)
             {
                 float eyeY = waterLevel > -10000f
                     ? waterLevel + VeConfig.SwimEyeAboveWater.Value

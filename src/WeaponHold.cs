@@ -232,13 +232,13 @@ namespace VikingEyes
                 * Quaternion.Euler(swayPitch, swayYaw, 0f);
 
             // The animation's left hand as seen from its right hand, so a supporting hand can follow the leading one.
-            bool spaced = right.Valid && left.Valid;
+            bool bothArms = right.Valid && left.Valid;
             Vector3 gripOffset = Vector3.zero;
             Quaternion gripRotation = Quaternion.identity;
             // The offset and rotation are expressed in the right hand's own frame. FollowGrip
             // re-applies them to the right hand after it has moved, which keeps the pair's
             // animated spacing.
-            if (spaced)
+            if (bothArms)
             {
                 Quaternion untilt = Quaternion.Inverse(right.AnimHandRotation);
                 gripOffset = untilt * (left.AnimHand - right.AnimHand);
@@ -246,7 +246,7 @@ namespace VikingEyes
             }
 
             // Only items long enough for their axis to be trusted are turned along the aim.
-            float minReach = Mathf.Max(1.0f, WeaponHoldConfig.AimMinElongation.Value);
+            float minElongation = Mathf.Max(1.0f, WeaponHoldConfig.AimMinElongation.Value);
             if (right.Weight > 0.001f)
             {
                 ItemAxis axis = right.Axis;
@@ -255,7 +255,7 @@ namespace VikingEyes
                 if (!right.Leaving) RefreshAxis(axis, right.ItemInLeft ? left.Hand.Bone : right.Hand.Bone, right.Instance);
                 // An item carried in the left hand is aimed only when both arms are bound, through the animation's
                 // hand to hand rotation.
-                bool gripLongwise = axis.Valid && axis.Elongation >= minReach && (!right.ItemInLeft || spaced);
+                bool gripLongwise = axis.Valid && axis.Elongation >= minElongation && (!right.ItemInLeft || bothArms);
                 // The axis was measured against the left hand bone. Turning it by the hand-to-hand
                 // rotation gives it in right-hand terms, which is the hand being rotated here.
                 Vector3 axisVector = right.ItemInLeft ? gripRotation * axis.InHand : axis.InHand;
@@ -269,13 +269,13 @@ namespace VikingEyes
                 {
                     // Without both arms bound there is no grip offset, so the supporting hand is
                     // left as the animation put it.
-                    if (spaced) FollowGrip(left, right, gripOffset, gripRotation, frame);
+                    if (bothArms) FollowGrip(left, right, gripOffset, gripRotation, frame);
                 }
                 else
                 {
                     ItemAxis axis = left.Axis;
                     if (left.Mode == Mode.Aimed && !left.Leaving) RefreshAxis(axis, left.Hand.Bone, left.Instance);
-                    bool gripLongwise = axis.Valid && axis.Elongation >= minReach;
+                    bool gripLongwise = axis.Valid && axis.Elongation >= minElongation;
                     Vector3 local = left.Aim == Aim.Torch ? TorchTarget(-1f) : LeftTarget();
                     if (guardMix > 0f)
                     {
@@ -512,10 +512,10 @@ namespace VikingEyes
         // by what the animation and the body movement already did to the eyes this frame.
         private static Vector3 EyePosition(CameraRig rig, Player player, Vector3 eyeCarry)
         {
-            Quaternion tilt = player.m_eye != null ? player.m_eye.rotation : player.transform.rotation;
+            Quaternion look = player.m_eye != null ? player.m_eye.rotation : player.transform.rotation;
             Vector3 offset = new Vector3(0f, Mathf.Clamp(VeConfig.NeckPivotBelow.Value, 0f, 0.3f),
                 Mathf.Clamp(VeConfig.NeckPivotBehind.Value, 0f, 0.3f));
-            Vector3 eye = rig.NeckPivotWorld + tilt * offset + Vector3.up * rig.LiftApplied;
+            Vector3 eye = rig.NeckPivotWorld + look * offset + Vector3.up * rig.LiftApplied;
             // A carry that is not finite is ignored, and a finite one is capped at 0.4 m so one
             // bad frame cannot throw the hands far off.
             if (FeelMath.IsFinite(eyeCarry)) eye += Vector3.ClampMagnitude(eyeCarry, 0.4f);
@@ -618,9 +618,9 @@ namespace VikingEyes
         private static Vector3 ClearRim(Arm arm, Vector3 eye, Quaternion frame, Quaternion sight, Vector3 local,
             float below, float minForward, out bool armShort)
         {
-            Vector3 n; float c; Vector3 s; float reach;
+            Vector3 normal; float offset; Vector3 shoulder; float reach;
             return KeepInFront(ClearRimUnbounded(arm, eye, frame, sight, local, below,
-                out armShort, out n, out c, out s, out reach), local, s, reach, n, c, minForward, ref armShort);
+                out armShort, out normal, out offset, out shoulder, out reach), local, shoulder, reach, normal, offset, minForward, ref armShort);
         }
 
         // Pushes a target that sits closer than `minForward` onto that depth, staying inside the reach sphere around
