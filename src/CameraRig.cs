@@ -679,7 +679,7 @@ namespace VikingEyes
                 bodyYaw * bodyTiltSmoothed * Quaternion.Inverse(bodyYaw), carry);
 
             // ---- the eye with the body tilt taken out ----------------------
-            UnityEngine.Vector3 offset = new UnityEngine.Vector3(
+            Vector3 offset = new Vector3(
                 0f, VeConfig.EyeOffsetUp.Value, VeConfig.EyeOffsetForward.Value);
             Vector3 offsetWorld = yawOnly * offset;
 
@@ -764,7 +764,7 @@ namespace VikingEyes
             // ---- neck pivot below and behind the eyes ----
             float pivotDown = Mathf.Clamp(VeConfig.NeckPivotBelow.Value, 0f, 0.3f);
             float pivotBack = Mathf.Clamp(VeConfig.NeckPivotBehind.Value, 0f, 0.3f);
-            UnityEngine.Vector3 pivotToEye = new UnityEngine.Vector3(0f, pivotDown, pivotBack);
+            Vector3 pivotToEye = new Vector3(0f, pivotDown, pivotBack);
             Vector3 pivotOffset = yawOnly * pivotToEye;
             Vector3 pivotWorld = stabilisedEyeWorld - pivotOffset;
             Vector3 pivotUprightWorld = uprightEyeWorld - pivotOffset;
@@ -791,7 +791,7 @@ namespace VikingEyes
             frame.LookRotation = eye;
             frame.LookPitch = pitch;
             frame.LookYaw = yaw;
-            frame.Grounded = player.IsOnGround() && !(posture == Posture.Climbing);
+            frame.Grounded = player.IsOnGround() && posture != Posture.Climbing;
             frame.Velocity = player.GetVelocity();
             frame.FirstPersonWeight = FirstPersonWeight;
             frame.Feet = feet;
@@ -800,13 +800,11 @@ namespace VikingEyes
             frame.YawToCamera = Quaternion.Inverse(eye) * yawOnly;
             FeedVanillaShake(gameCamera);
             Stack.Tick(frame);
-            Vector3 movedPosition = viewEyeWorld;
-            Quaternion movedRotation = eye;
             // The stabilised stack output is gaze-corrected below; the free output is added after
             // correction, so it is never counted against the gaze.
-            Vector3 stackedWorld = movedPosition + movedRotation * Stack.StabilisedPosition;
-            Quaternion stackedRotation = movedRotation * Euler(Stack.StabilisedRotation);
-            stackedRotation = StabiliseGaze(player, movedPosition, movedRotation, stackedWorld, stackedRotation, dt);
+            Vector3 stackedWorld = viewEyeWorld + eye * Stack.StabilisedPosition;
+            Quaternion stackedRotation = eye * Euler(Stack.StabilisedRotation);
+            stackedRotation = StabiliseGaze(player, viewEyeWorld, eye, stackedWorld, stackedRotation, dt);
             Vector3 gazeWorld = stackedWorld + stackedRotation * Stack.FreePosition;
             Quaternion gazeRotation = stackedRotation * Euler(Stack.FreeRotation) * Quaternion.Euler(0f, 0f, headRollSpring.Value);
 

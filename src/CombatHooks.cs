@@ -78,8 +78,7 @@ namespace VikingEyes
 
             // Without the attack's character none of the trigger, confirm or aim hooks can tell
             // the local player's attacks apart.
-            bool fieldsOk = AttackCharacterRef != null;
-            if (!fieldsOk)
+            if (AttackCharacterRef == null)
                 Plugin.Log.LogWarning("Viking Eyes: Attack.m_character not found; hit kicks, misses and aim from the eyes are off.");
             else
             {

@@ -44,7 +44,7 @@ namespace VikingEyes
             {
                 VePatches.TryPatch(harmony, "landing",
                     AccessTools.Method(typeof(Character), "UpdateGroundContact", new[] { typeof(float) }),
-                    prefix: new HarmonyMethod(typeof(MovementHooks), "UpdateGroundContactPrefix"),
+                    prefix: new HarmonyMethod(typeof(MovementHooks), nameof(UpdateGroundContactPrefix)),
                     postfix: null, transpiler: null);
             }
 
@@ -54,25 +54,25 @@ namespace VikingEyes
             // The material patch is installed only if the OnFoot patch succeeds, because its
             // postfix does nothing without the inLocalStep flag set by OnFootPrefix.
             if (findEffect != null && VePatches.TryPatch(harmony, "footsteps", onFoot,
-                prefix: new HarmonyMethod(typeof(MovementHooks), "OnFootPrefix"),
-                postfix: new HarmonyMethod(typeof(MovementHooks), "OnFootPostfix"),
+                prefix: new HarmonyMethod(typeof(MovementHooks), nameof(OnFootPrefix)),
+                postfix: new HarmonyMethod(typeof(MovementHooks), nameof(OnFootPostfix)),
                 transpiler: null))
             {
                 VePatches.TryPatch(harmony, "step-material", findEffect,
                     prefix: null,
-                    postfix: new HarmonyMethod(typeof(MovementHooks), "FindBestStepEffectPostfix"),
+                    postfix: new HarmonyMethod(typeof(MovementHooks), nameof(FindBestStepEffectPostfix)),
                     transpiler: null);
             }
 
             VePatches.TryPatch(harmony, "jump-intent",
                 AccessTools.Method(typeof(Character), "Jump", new[] { typeof(bool) }),
-                prefix: new HarmonyMethod(typeof(MovementHooks), "JumpPrefix"),
-                postfix: new HarmonyMethod(typeof(MovementHooks), "JumpPostfix"),
+                prefix: new HarmonyMethod(typeof(MovementHooks), nameof(JumpPrefix)),
+                postfix: new HarmonyMethod(typeof(MovementHooks), nameof(JumpPostfix)),
                 transpiler: null);
             VePatches.TryPatch(harmony, "jump",
                 AccessTools.Method(typeof(Character), "ForceJump", new[] { typeof(Vector3), typeof(bool) }),
                 prefix: null,
-                postfix: new HarmonyMethod(typeof(MovementHooks), "ForceJumpPostfix"),
+                postfix: new HarmonyMethod(typeof(MovementHooks), nameof(ForceJumpPostfix)),
                 transpiler: null);
         }
 
